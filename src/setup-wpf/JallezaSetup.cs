@@ -139,7 +139,7 @@ internal static class JallezaSetup
                 ProcessStartInfo psi = new ProcessStartInfo(child, launch);
                 psi.UseShellExecute = true;          // ShellExecute: l'unico path che prompta UAC
                 psi.Verb = "runas";
-                psi.WorkingDirectory = System.IO.Path.GetDirectoryName(exe);
+                psi.WorkingDirectory = Path.GetDirectoryName(exe);
                 try { start = Process.Start(psi); break; }
                 catch (System.ComponentModel.Win32Exception e)
                 {
@@ -327,7 +327,7 @@ internal static class JallezaSetup
             if (deElevate)
             {
                 psi = new ProcessStartInfo(
-                    System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"),
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"),
                     Quote(launch));
                 psi.UseShellExecute = false;
             }
@@ -336,7 +336,7 @@ internal static class JallezaSetup
                 psi = new ProcessStartInfo(launch);
                 psi.UseShellExecute = true;
             }
-            psi.WorkingDirectory = System.IO.Path.GetDirectoryName(launch);
+            psi.WorkingDirectory = Path.GetDirectoryName(launch);
             Process p = Process.Start(psi);
             if (p != null) p.Dispose();
         }
