@@ -279,7 +279,7 @@ internal static class JallezaSetup
         if (fs.Length < TrailerSize) return false;
         fs.Seek(-TrailerSize, SeekOrigin.End);
         BinaryReader r = new BinaryReader(fs);
-        string magic = Encoding.ASCII.GetString(r.ReadBytes(16));
+        string magic = Encoding.ASCII.GetString(r.ReadBytes(Magic.Length));
         kitOff = r.ReadInt64();
         kitLen = r.ReadInt64();
         long helperOff = r.ReadInt64();
