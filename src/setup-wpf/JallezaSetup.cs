@@ -128,14 +128,14 @@ internal static class JallezaSetup
             foreach (string a in args)
                 sb.Append(' ').Append(Quote(a));
 
-            string s = SmallLauncher(exe, work);
-            string[] attempts = s != null ? new[] { s, exe } : new[] { exe };
+            string smallLauncher = SmallLauncher(exe, work);
+            string[] attempts = smallLauncher != null ? new[] { smallLauncher, exe } : new[] { exe };
             Process start = null;
             // Attende che la splash sia pronta prima del prompt UAC.
             SetupSplash.WaitReady(1500);
             foreach (string child in attempts)
             {
-                string launch = (child == s ? Quote("--source=" + exe) + " " : "") + sb.ToString();
+                string launch = (child == smallLauncher ? Quote("--source=" + exe) + " " : "") + sb.ToString();
                 ProcessStartInfo psi = new ProcessStartInfo(child, launch);
                 psi.UseShellExecute = true;          // ShellExecute: l'unico path che prompta UAC
                 psi.Verb = "runas";
